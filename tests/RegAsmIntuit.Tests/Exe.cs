@@ -1,0 +1,37 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace RegAsmIntuit.Tests
+{
+    /// <summary>Runs the built RegAsmIntuit.exe with mono, as a user would.</summary>
+    internal static class Exe
+    {
+        public static readonly string Folder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../src/bin/Debug/net48"));
+
+        /// <summary>A new empty folder for one test's trace file and registry.</summary>
+        public static string NewFolder()
+        {
+            return Directory.CreateTempSubdirectory("RegAsmIntuit").FullName;
+        }
+
+        /// <summary>Runs the exe with TMPDIR and MONO_REGISTRY_PATH pointed at folder.</summary>
+        public static (string Output, int ExitCode) Run(string folder, string input, params string[] args)
+        {
+            var startInfo = new ProcessStartInfo("mono") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+            startInfo.ArgumentList.Add(Path.Combine(Folder, "RegAsmIntuit.exe"));
+            foreach (var arg in args)
+                startInfo.ArgumentList.Add(arg);
+            startInfo.Environment["MONO_IOMAP"] = "all";
+            startInfo.Environment["TMPDIR"] = folder;
+            startInfo.Environment["MONO_REGISTRY_PATH"] = folder;
+            using var process = Process.Start(startInfo)!;
+            process.StandardInput.Write(input);
+            process.StandardInput.Close();
+            var error = process.StandardError.ReadToEndAsync();
+            var output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return (output + error.Result, process.ExitCode);
+        }
+    }
+}

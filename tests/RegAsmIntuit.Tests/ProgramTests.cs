@@ -1,0 +1,46 @@
+using System.IO;
+using Xunit;
+
+namespace RegAsmIntuit.Tests
+{
+    public class ProgramTests
+    {
+        [Fact]
+        public void NoArgumentsPrintsUsage()
+        {
+            var (output, exitCode) = Exe.Run(Exe.NewFolder(), "");
+            Assert.Contains("\tRegAsmIntuit [-tlb] [-u] [-s] [-p] <path to assembly> [<path to assembly> ...]", output);
+            Assert.Contains("\tRegAsmIntuit [-cas]", output);
+            Assert.Equal(0, exitCode);
+        }
+
+        [Fact]
+        public void SilentWritesToTraceFileOnly()
+        {
+            var folder = Exe.NewFolder();
+            var (output, _) = Exe.Run(folder, "", "-s", "nosuch.dll");
+            Assert.Equal("", output);
+            Assert.Contains("does not exist (" + Path.GetFullPath("nosuch.dll") + ")", File.ReadAllText(Path.Combine(folder, "ProfileSupport.log")));
+        }
+
+        [Fact]
+        public void PauseWaitsForEnter()
+        {
+            var (output, exitCode) = Exe.Run(Exe.NewFolder(), "\n", "-p", "-u");
+            Assert.StartsWith("Press enter to close this application: ", output);
+            Assert.Contains("You must provide at least one file name", output);
+            Assert.Equal(0, exitCode);
+        }
+
+        [Fact]
+        public void MissingFilesAreSkippedAndNoFileIsReported()
+        {
+            var folder = Exe.NewFolder();
+            var (output, exitCode) = Exe.Run(folder, "", Path.Combine(folder, "a.dll"), Path.Combine(folder, "b.dll"));
+            Assert.Contains("The path to the file provided does not exist (" + Path.Combine(folder, "a.dll") + ")", output);
+            Assert.Contains("The path to the file provided does not exist (" + Path.Combine(folder, "b.dll") + ")", output);
+            Assert.Equal(0, exitCode);
+            Assert.Equal("You must provide at least one file name as an argument to the program." + "\n", Exe.Run(folder, "", "-u").Output);
+        }
+    }
+}
