@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 
 namespace RegAsmIntuit.Tests
 {
@@ -8,6 +10,7 @@ namespace RegAsmIntuit.Tests
     internal static class Exe
     {
         public static readonly string Folder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../src/bin/Debug/net48"));
+        public static readonly string Samples = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../Samples/SampleCom/bin/Debug/net48"));
 
         /// <summary>A new empty folder for one test's trace file and registry.</summary>
         public static string NewFolder()
@@ -32,6 +35,13 @@ namespace RegAsmIntuit.Tests
             var output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             return (output + error.Result, process.ExitCode);
+        }
+
+        /// <summary>A value of a ClassesRoot key in the registry store that Mono keeps in folder, or null.</summary>
+        public static string? RegistryValue(string folder, string key, string name)
+        {
+            var file = Path.Combine(folder, "ClassesRoot", key.ToLowerInvariant().Replace('\\', '/'), "values.xml");
+            return File.Exists(file) ? XDocument.Load(file).Root!.Elements("value").FirstOrDefault(value => (string?)value.Attribute("name") == name)?.Value : null;
         }
     }
 }

@@ -1,0 +1,6 @@
+namespace SampleBase
+{
+    public class BaseThing
+    {
+    }
+}
