@@ -6,8 +6,8 @@ namespace RegAsmIntuit.Tests
     public class AssemblyTests
     {
         private const string Clsid = "{6E1C4B0A-3F2D-4C5E-9A7B-1D2E3F405162}";
-        private static readonly string Sample = Path.Combine(Exe.Samples, "SampleCom.dll");
-        private static readonly string Dependency = Path.Combine(Exe.Samples, "SampleBase.dll");
+        private static readonly string Sample = Path.Combine(Exe.Samples, "SampleCom/bin/Debug/net48/SampleCom.dll");
+        private static readonly string Dependency = Path.Combine(Exe.Samples, "SampleCom/bin/Debug/net48/SampleBase.dll");
 
         [Fact]
         public void RegistersAndUnregistersSeveralAssemblies()

@@ -10,7 +10,7 @@ namespace RegAsmIntuit.Tests
     internal static class Exe
     {
         public static readonly string Folder = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../src/bin/Debug/net48"));
-        public static readonly string Samples = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../Samples/SampleCom/bin/Debug/net48"));
+        public static readonly string Samples = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../Samples"));
 
         /// <summary>A new empty folder for one test's trace file and registry.</summary>
         public static string NewFolder()
