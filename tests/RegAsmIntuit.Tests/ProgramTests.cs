@@ -42,5 +42,14 @@ namespace RegAsmIntuit.Tests
             Assert.Equal(0, exitCode);
             Assert.Equal("You must provide at least one file name as an argument to the program." + "\n", Exe.Run(folder, "", "-u").Output);
         }
+
+        [Fact]
+        public void CasGrantsFullTrustToTheExeFolder()
+        {
+            var (output, exitCode) = Exe.Run(Exe.NewFolder(), "", "-cas");
+            Assert.Equal("Attemping to run caspol on: " + Exe.Folder + "\n", output);
+            Assert.Equal(0, exitCode);
+            Assert.Contains("url=file://" + Exe.Folder + "/* permissionset=FullTrust", File.ReadAllText(Path.Combine(Exe.Folder, "Framework/v4.0.30319/security.config")));
+        }
     }
 }
