@@ -143,7 +143,7 @@ static char *ReadText(const unsigned char *data, long size, long offset, long le
 /* An entry of the string table (a 2-byte length, then the chars), NULL for the offset -1. */
 static char *ReadString(const unsigned char *data, long size, long table, int32_t offset)
 {
-    if (offset == -1 || table + offset + 2 > size)
+    if (offset == -1 || table + offset < 0 || table + offset + 2 > size)
         return NULL;
     return ReadText(data, size, table + offset + 2, data[table + offset] | data[table + offset + 1] << 8);
 }
@@ -170,8 +170,8 @@ HRESULT LoadTypeLib(const WCHAR *fileName, TypeLib **out)
     long strings = ReadInt(data, size, segments + 8 * 16);
     long guid = guids + ReadInt(data, size, 0x08), name = names + ReadInt(data, size, 0x38);
     TypeLib *lib = NULL;
-    if (ReadInt(data, size, 0) == 0x5446534D && typeInfoCount >= 0 && segments + 15 * 16 <= size && guids >= 0 && guid >= guids
-        && guid + 16 <= size && name >= names && name + 12 <= size && (lib = calloc(1, sizeof *lib))) {
+    if (ReadInt(data, size, 0) == 0x5446534D && typeInfoCount >= 0 && segments + 15 * 16 <= size && guid >= 0 && guid + 16 <= size
+        && name >= 0 && name + 12 <= size && (lib = calloc(1, sizeof *lib))) {
         lib->vtable = TypeLibVtable;
         lib->references = 1;
         memcpy(&lib->attributes.guid, data + guid, 16);
@@ -195,7 +195,7 @@ HRESULT LoadTypeLib(const WCHAR *fileName, TypeLib **out)
 static void GetVersionKey(char *key, const GUID *g, uint16_t major, uint16_t minor)
 {
     const char *store = getenv("MONO_REGISTRY_PATH");
-    sprintf(key, "%s/ClassesRoot/typelib/{%08x-%04x-%04x-%02x%02x-%02x%02x%02x%02x%02x%02x}/%x.%x", store ? store : "/etc/mono/registry",
+    snprintf(key, 4096, "%s/ClassesRoot/typelib/{%08x-%04x-%04x-%02x%02x-%02x%02x%02x%02x%02x%02x}/%x.%x", store ? store : "/etc/mono/registry",
         g->data1, g->data2, g->data3, g->data4[0], g->data4[1], g->data4[2], g->data4[3], g->data4[4], g->data4[5], g->data4[6], g->data4[7], major, minor);
 }
 
