@@ -40,7 +40,7 @@ namespace RegAsmIntuit.Tests
             Assert.Contains("The path to the file provided does not exist (" + Path.Combine(folder, "a.dll") + ")", output);
             Assert.Contains("The path to the file provided does not exist (" + Path.Combine(folder, "b.dll") + ")", output);
             Assert.Equal(0, exitCode);
-            Assert.Equal("You must provide at least one file name as an argument to the program." + "\n", Exe.Run(folder, "", "-u").Output);
+            Assert.Equal("You must provide at least one file name as an argument to the program.\n", Exe.Run(folder, "", "-u").Output);
         }
 
         [Fact]
