@@ -14,7 +14,7 @@ namespace System.Runtime.InteropServices
 			var registered = false;
 			foreach (var type in GetCreatableComTypes(assembly))
 			{
-				var clsid = Marshal.GenerateGuidForType(type).ToString("B").ToUpperInvariant();
+				var clsid = GetClsid(type);
 				using (var key = Registry.ClassesRoot.CreateSubKey(@"CLSID\" + clsid + @"\InprocServer32"))
 				{
 					key.SetValue("", "mscoree.dll");
@@ -36,7 +36,7 @@ namespace System.Runtime.InteropServices
 			var removed = false;
 			foreach (var type in GetCreatableComTypes(assembly))
 			{
-				foreach (var name in new[] { @"CLSID\" + Marshal.GenerateGuidForType(type).ToString("B").ToUpperInvariant(), Marshal.GenerateProgIdForType(type) })
+				foreach (var name in new[] { @"CLSID\" + GetClsid(type), Marshal.GenerateProgIdForType(type) })
 				{
 					using (var key = Registry.ClassesRoot.OpenSubKey(name))
 					{
@@ -48,6 +48,11 @@ namespace System.Runtime.InteropServices
 				}
 			}
 			return removed;
+		}
+
+		private static string GetClsid(Type type)
+		{
+			return Marshal.GenerateGuidForType(type).ToString("B").ToUpperInvariant();
 		}
 
 		// Public, not abstract, with a public parameterless constructor, and COM-visible: the
