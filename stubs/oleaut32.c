@@ -191,12 +191,13 @@ HRESULT LoadTypeLib(const WCHAR *fileName, TypeLib **out)
 }
 
 /* The folder of the key TypeLib\{guid}\{major}.{minor}, in hex as Windows names it, in lower
-   case as Mono keeps its keys. */
-static void GetVersionKey(char *key, const GUID *g, uint16_t major, uint16_t minor)
+   case as Mono keeps its keys, and the name of its subkey {lcid}\win32 (win64 for syskind 3). */
+static void GetKeys(char *key, char *platform, const GUID *g, uint16_t major, uint16_t minor, int32_t lcid, int32_t syskind)
 {
     const char *store = getenv("MONO_REGISTRY_PATH");
     snprintf(key, 4096, "%s/ClassesRoot/typelib/{%08x-%04x-%04x-%02x%02x-%02x%02x%02x%02x%02x%02x}/%x.%x", store ? store : "/etc/mono/registry",
         g->data1, g->data2, g->data3, g->data4[0], g->data4[1], g->data4[2], g->data4[3], g->data4[4], g->data4[5], g->data4[6], g->data4[7], major, minor);
+    sprintf(platform, "%x/%s", lcid, syskind == 3 ? "win64" : "win32");
 }
 
 /* Creates the key (a folder, with its parents) under parent and gives it its default value. */
@@ -236,8 +237,7 @@ HRESULT RegisterTypeLib(TypeLib *lib, BSTR fullPath, BSTR helpDir)
 {
     TLIBATTR *attributes = &lib->attributes;
     char key[4096], platform[64], flags[16];
-    GetVersionKey(key, &attributes->guid, attributes->major, attributes->minor);
-    sprintf(platform, "%x/%s", attributes->lcid, attributes->syskind == 3 ? "win64" : "win32");
+    GetKeys(key, platform, &attributes->guid, attributes->major, attributes->minor, attributes->lcid, attributes->syskind);
     sprintf(flags, "%u", attributes->flags);
     char *path = ToUtf8(fullPath), *help = helpDir ? ToUtf8(helpDir) : NULL;
     int failed = WriteKey(key, "", lib->docString) | WriteKey(key, platform, path) | WriteKey(key, "flags", flags)
@@ -254,11 +254,11 @@ static int RemoveEntry(const char *path, const struct stat *status, int type, st
 
 HRESULT UnRegisterTypeLib(GUID *libId, uint16_t major, uint16_t minor, int32_t lcid, int32_t syskind)
 {
-    char key[4096], platform[4200];
+    char key[4096], platform[64], path[4200];
     struct stat status;
-    GetVersionKey(key, libId, major, minor);
-    sprintf(platform, "%s/%x/%s", key, lcid, syskind == 3 ? "win64" : "win32");
-    if (stat(platform, &status) || nftw(key, RemoveEntry, 16, FTW_DEPTH | FTW_PHYS))
+    GetKeys(key, platform, libId, major, minor, lcid, syskind);
+    snprintf(path, sizeof path, "%s/%s", key, platform);
+    if (stat(path, &status) || nftw(key, RemoveEntry, 16, FTW_DEPTH | FTW_PHYS))
         return TYPE_E_REGISTRYACCESS;
     return 0;
 }
