@@ -193,7 +193,8 @@ namespace RegAsmIntuit
 			var name = new AssemblyName(args.Name);
 			// Dependencies are looked up only in the folder of the assembly currently being
 			// registered, as a file named after the simple assembly name plus ".dll".
-			return Assembly.LoadFrom(_loadFromPath + @"\" + name.Name + ".dll");
+			var path = _loadFromPath + @"\" + name.Name + ".dll";
+			return File.Exists(path) ? Assembly.LoadFrom(path) : null;
 		}
 
         // Simple function you can put in for displaying error messages.
@@ -237,6 +238,7 @@ namespace RegAsmIntuit
                 // The GUID, version, LCID and syskind together identify the registration to
                 // remove, so they are read from the library itself.
                 var libAttribute = (System.Runtime.InteropServices.ComTypes.TYPELIBATTR)System.Runtime.InteropServices.Marshal.PtrToStructure(pLib, typeof(System.Runtime.InteropServices.ComTypes.TYPELIBATTR));
+                typeLib.ReleaseTLibAttr(pLib);
                 hr = UnRegisterTypeLib(ref libAttribute.guid, libAttribute.wMajorVerNum, libAttribute.wMinorVerNum, libAttribute.lcid, libAttribute.syskind);
                 if (hr != 0)
                 {
@@ -295,7 +297,7 @@ namespace RegAsmIntuit
                     StartInfo.FileName = Path.Combine(dotNetfolder, "caspol.exe");
                     // -q suppresses the confirmation prompt. The call adds a machine-level code
                     // group under group 1 that grants FullTrust to every file under the folder.
-                    StartInfo.Arguments = string.Format("-q -machine -addgroup 1 -url file://{0}/* FullTrust", profileFolder);
+                    StartInfo.Arguments = string.Format("-q -machine -addgroup 1 -url \"file://{0}/*\" FullTrust", profileFolder);
                     // Output is redirected and shell execution is off, so StandardOutput can be
                     // read once the process is started.
                     StartInfo.CreateNoWindow = false;

@@ -21,8 +21,14 @@ namespace RegAsmIntuit.Tests
         /// <summary>Runs the exe with TMPDIR and MONO_REGISTRY_PATH pointed at folder.</summary>
         public static (string Output, int ExitCode) Run(string folder, string input, params string[] args)
         {
+            return RunFrom(Folder, folder, input, args);
+        }
+
+        /// <summary>Runs the exe that lies in exeFolder, as Run does.</summary>
+        public static (string Output, int ExitCode) RunFrom(string exeFolder, string folder, string input, params string[] args)
+        {
             var startInfo = new ProcessStartInfo("mono") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            startInfo.ArgumentList.Add(Path.Combine(Folder, "RegAsmIntuit.exe"));
+            startInfo.ArgumentList.Add(Path.Combine(exeFolder, "RegAsmIntuit.exe"));
             foreach (var arg in args)
                 startInfo.ArgumentList.Add(arg);
             startInfo.Environment["MONO_IOMAP"] = "all";

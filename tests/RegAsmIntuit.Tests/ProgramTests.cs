@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -50,6 +51,13 @@ namespace RegAsmIntuit.Tests
             Assert.Equal("Attemping to run caspol on: " + Exe.Folder + "\n", output);
             Assert.Equal(0, exitCode);
             Assert.Contains("url=file://" + Exe.Folder + "/* permissionset=FullTrust", File.ReadAllText(Path.Combine(Exe.Folder, "Framework/v4.0.30319/security.config")));
+
+            // A folder whose path holds a space.
+            var tool = Path.Combine(Exe.NewFolder(), "tool folder");
+            Process.Start("cp", new[] { "-r", Exe.Folder, tool }).WaitForExit();
+            output = Exe.RunFrom(tool, Exe.NewFolder(), "", "-cas").Output;
+            Assert.Equal("Attemping to run caspol on: " + tool + "\n", output);
+            Assert.Contains("url=file://" + tool + "/* permissionset=FullTrust", File.ReadAllText(Path.Combine(tool, "Framework/v4.0.30319/security.config")));
         }
     }
 }
