@@ -273,8 +273,8 @@ namespace RegAsmIntuit
             // Will return .NET 4 if it's installed, because it always runs on the highest .NET version installed:
             Version version = new Version(2, 0, 50727, 5456);
 
-            StringBuilder pDirectory = new StringBuilder(512);;
-            StringBuilder pVersion = new StringBuilder(32);;
+            StringBuilder pDirectory = new StringBuilder(512);
+            StringBuilder pVersion = new StringBuilder(32);
             uint dwDirectory;
             uint dwLength;
             // ToString(3) drops the revision, so the request is for "v2.0.50727". UpgradeVersion
