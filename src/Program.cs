@@ -237,7 +237,7 @@ namespace RegAsmIntuit
                 typeLib.GetLibAttr(out pLib);
                 // The GUID, version, LCID and syskind together identify the registration to
                 // remove, so they are read from the library itself.
-                var libAttribute = (System.Runtime.InteropServices.ComTypes.TYPELIBATTR)System.Runtime.InteropServices.Marshal.PtrToStructure(pLib, typeof(System.Runtime.InteropServices.ComTypes.TYPELIBATTR));
+                var libAttribute = (System.Runtime.InteropServices.ComTypes.TYPELIBATTR)Marshal.PtrToStructure(pLib, typeof(System.Runtime.InteropServices.ComTypes.TYPELIBATTR));
                 typeLib.ReleaseTLibAttr(pLib);
                 hr = UnRegisterTypeLib(ref libAttribute.guid, libAttribute.wMajorVerNum, libAttribute.wMinorVerNum, libAttribute.lcid, libAttribute.syskind);
                 if (hr != 0)
@@ -257,7 +257,7 @@ namespace RegAsmIntuit
                 typeLib.GetDocumentation(-1, out name, out docString, out helpContext, out helpFile);
                 // A relative help file path is resolved against the current directory, not against
                 // the folder of the type library.
-                string helpFileName = helpFile == null ? null : System.IO.Path.GetFullPath(helpFile);
+                string helpFileName = helpFile == null ? null : Path.GetFullPath(helpFile);
                 //Register the type library
                 hr = RegisterTypeLib(typeLib, fileName, helpFileName);
                 if (hr != 0)
