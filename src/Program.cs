@@ -314,9 +314,7 @@ namespace RegAsmIntuit
                 // returns false.
                 var Result = CasProc.StandardOutput.ReadToEnd().Split('\r');
                 var Index = Result.GetUpperBound(0) - 1;
-                var bSuccess = Result[Index].Contains("Success");
-
-                return bSuccess;
+                return Result[Index].Contains("Success");
             }
             catch (Exception e)
             {
